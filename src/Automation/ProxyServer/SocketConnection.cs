@@ -1,0 +1,117 @@
+namespace Automation.ProxyServer {
+    using System.Net.Sockets;
+    using System.Text;
+    using Automation.ProxyServer.Handlers;
+    using System.Threading;
+    public class SocketConnection {
+        public Socket clientSocket;
+
+        public byte[] dataBuffer;
+        public StringBuilder receivedTextSB;
+        public ConnectionTypes ClientType;
+        public Technologies Technology;
+        public CommunicationProtocols CommunicationProtocol;
+        public string ClientID;
+        public string MappingValue;
+        public string ServiceID;
+        public string MapperFilePath;
+        private UserContext userContext;
+        private bool connected;
+        private Handler handler;
+        /// <summary>
+        /// Each connection gets its own 50,000-byte receive buffer and shares Handler.Instance.
+        /// </summary>
+        public SocketConnection() {
+            receivedTextSB = new StringBuilder();
+            handler = Handler.Instance;
+            dataBuffer = new byte[50000];
+        }
+        public UserContext UserContext {
+            get { return userContext; }
+        }
+        public bool Connected {
+            get {
+                return connected;
+            }
+            set { connected = value; }
+        }
+        public enum ConnectionTypes {
+            Consumer,
+            Service
+        }
+        public enum Technologies {
+            None,
+            SilverLight,
+            Flash,
+            HTML
+        }
+        public Handler Handler {
+            get { return handler; }
+            set { handler = value; }
+        }
+        /// <summary>
+        /// Only clears the Connected flag. The socket is not closed in this method.
+        /// </summary>
+        public void Disconnect() {
+            Connected = false;
+        }
+        private Header header;
+        private bool isSetup;
+        private ulong maxFrameSize;
+        public Header Header {
+            get { return header; }
+            set { header = value; }
+        }
+        public bool IsSetup {
+            get { return isSetup; }
+            set { isSetup = value; }
+        }
+        /// <summary>
+        /// This is zero unless set. DataFrameHandler disconnects whenever the frame length is
+        /// greater than this value.
+        /// </summary>
+        public ulong MaxFrameSize {
+            get { return maxFrameSize; }
+            set { maxFrameSize = value; }
+        }
+        private Semaphore sendReady;
+        private Semaphore receiveReady;
+        public Semaphore SendReady {
+            get { return sendReady; }
+            set { sendReady = value; }
+        }
+        public Semaphore ReceiveReady {
+            get { return receiveReady; }
+            set { receiveReady = value; }
+        }
+        /// <summary>
+        /// Only a Complete frame is reset, so a partial frame keeps growing across reads. The byte
+        /// count is cleared on every call.
+        /// </summary>
+        public void Reset() {
+            if (UserContext.DataFrame != null) {
+                if (UserContext.DataFrame.State == DataFrame.DataState.Complete) {
+                    UserContext.DataFrame.Reset();
+                }
+            }
+            ReceivedByteCount = 0;
+        }
+        private int receivedByteCount;
+        private ServerDetails server;
+        /// <summary>
+        /// Handshake validation needs this to be greater than 8.
+        /// </summary>
+        public int ReceivedByteCount {
+            get { return receivedByteCount; }
+            set { receivedByteCount = value; }
+        }
+        public ServerDetails Server {
+            get { return server; }
+            set { server = value; }
+        }
+        public enum CommunicationProtocols {
+            Socket,
+            WebSocket
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Net.Sockets;
+using PolicyFileServer;
+
+internal class SocketListener {
+    static SocketListener() {
+        IsEnabled = false;
+    }
+    private Socket listener;
+    private byte[] policyBytes;
+    public static bool IsEnabled;
+
+    /// <summary>
+    /// Ends each accept and starts the next one, so the listener keeps taking clients one after
+    /// another.
+    /// </summary>
+    public void OnAccept(IAsyncResult result) {
+        Socket client = null;
+
+        try {
+            client = listener.EndAccept(result);
+        }
+        catch (SocketException) {
+            return;
+        }
+        catch {
+            return;
+        }
+
+        PolicyFileResponder responder = new PolicyFileResponder(client, policyBytes);
+
+        // The next accept is queued only after a successful EndAccept. Both catch blocks return
+        // before this line, so a failed accept stops listening.
+        listener.BeginAccept(new AsyncCallback(OnAccept), null);
+    }
+    public void StopListening() {
+        listener.Close();
+    }
+}

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using PolicyFileServer;
 
@@ -33,7 +35,19 @@ internal class SocketListener {
         // before this line, so a failed accept stops listening.
         listener.BeginAccept(new AsyncCallback(OnAccept), null);
     }
+    /// <summary>
+    /// Loads the policy file, listens on port 943 of all addresses and begins the first accept.
+    /// </summary>
+    public void StartListening() {
+        policyBytes = File.ReadAllBytes(Path.Combine(Common.Routines.GetApplicationPath(), "clientaccesspolicy.xml"));
+        listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        listener.Bind(new IPEndPoint(IPAddress.Any, 943));
+        listener.Listen(10);
+        listener.BeginAccept(new AsyncCallback(OnAccept), null);
+        IsEnabled = true;
+    }
     public void StopListening() {
         listener.Close();
+        IsEnabled = false;
     }
 }

@@ -408,6 +408,7 @@ namespace Automation.ProxyServer
                         string sReceivedMessage = packetData.receivedTextSB.ToString();
                         packetData.receivedTextSB = new StringBuilder();
                         SendMessageEvent(string.Format(Resources.DataRecieved, packetData.ClientID, sReceivedMessage));
+                        if (this.OnDataReceive != null) this.OnDataReceive(sReceivedMessage);
                         SendBackMessage(packetData, sReceivedMessage, bytesRead);
                     }
                 }
@@ -438,7 +439,7 @@ namespace Automation.ProxyServer
         /// <param name="packetData">Packet Data</param>
         private void SendBackMessage(SocketConnection packetData, string message, int byteCount)
         {
-            if(message.StartsWith(REQUEST_CLIENT_ID))
+            if(message.StartsWith(CONFIGURATION))
             {
                 //Register Client
                 RegisterClient(packetData, message);
@@ -572,7 +573,7 @@ namespace Automation.ProxyServer
                      p => p.ClientType == SocketConnection.ConnectionTypes.Service
                       && !string.IsNullOrEmpty(p.ClientID)
                        && p.ClientID.Equals(packetData.ServiceID));
-                    if ((service == null) || packetData.clientSocket.Poll(1, SelectMode.SelectRead))
+                    if ((service == null) || service.clientSocket.Poll(1, SelectMode.SelectRead))
                     {
                         ws = 0;
                         packetData.ServiceID = string.Empty;

@@ -26,6 +26,18 @@ namespace Automation.ProxyServer {
             handler = Handler.Instance;
             dataBuffer = new byte[50000];
         }
+        /// <summary>
+        /// A connection accepted by the proxy: its own user context and send and receive locks, and
+        /// frames up to the size of its receive buffer.
+        /// </summary>
+        public SocketConnection(ServerDetails server, Socket socket) : this() {
+            this.server = server;
+            clientSocket = socket;
+            userContext = new UserContext() { Connection = this };
+            sendReady = new Semaphore(1, 1);
+            receiveReady = new Semaphore(1, 1);
+            maxFrameSize = (ulong)dataBuffer.Length;
+        }
         public UserContext UserContext {
             get { return userContext; }
         }
@@ -50,10 +62,12 @@ namespace Automation.ProxyServer {
             set { handler = value; }
         }
         /// <summary>
-        /// Only clears the Connected flag. The socket is not closed in this method.
+        /// Clears the Connected flag and shuts the socket down. The socket is not closed here, as
+        /// the proxy still polls it.
         /// </summary>
         public void Disconnect() {
             Connected = false;
+            clientSocket.Shutdown(SocketShutdown.Both);
         }
         private Header header;
         private bool isSetup;

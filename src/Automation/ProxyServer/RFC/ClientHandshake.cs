@@ -32,7 +32,7 @@ namespace Automation.ProxyServer.RFC {
         public bool IsValid() {
             string connection = header["Connection"] ?? string.Empty;
             return header.Method == "GET"
-                && string.Equals(header["Upgrade"], "websocket", StringComparison.OrdinalIgnoreCase)
+                && header.Protocol == Protocol.WebSocketRFC6455
                 && connection.Split(',').Any(t => t.Trim().Equals("Upgrade", StringComparison.OrdinalIgnoreCase))
                 && header["Sec-WebSocket-Version"] == "13"
                 && !string.IsNullOrEmpty(Key)

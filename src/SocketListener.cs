@@ -23,6 +23,7 @@ internal class SocketListener {
             client = listener.EndAccept(result);
         }
         catch (SocketException) {
+            listener.BeginAccept(new AsyncCallback(OnAccept), null);
             return;
         }
         catch {
@@ -31,8 +32,7 @@ internal class SocketListener {
 
         PolicyFileResponder responder = new PolicyFileResponder(client, policyBytes);
 
-        // The next accept is queued only after a successful EndAccept. Both catch blocks return
-        // before this line, so a failed accept stops listening.
+        // A socket error queues the next accept too; only a closed listener stops listening.
         listener.BeginAccept(new AsyncCallback(OnAccept), null);
     }
     /// <summary>

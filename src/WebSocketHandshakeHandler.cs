@@ -55,8 +55,9 @@ internal class WebSocketHandshakeHandler : HandshakeHandler {
     public static string ComputeAcceptKey(string key) {
         if (!string.IsNullOrEmpty(key)) {
             string combined = key + PayloadLoader.PayloadLoader2.ReadPayloadText(240);
-            SHA1 sha = SHA1.Create();
-            return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(combined)));
+            using (SHA1 sha = SHA1.Create()) {
+                return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(combined)));
+            }
         }
 
         return string.Empty;

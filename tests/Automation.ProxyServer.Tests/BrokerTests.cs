@@ -2,6 +2,7 @@ namespace Automation.ProxyServer.Tests
 {
     using System;
     using System.IO;
+    using System.Threading;
     using Automation.ProxyServer.Properties;
     using Xunit;
 
@@ -42,10 +43,10 @@ namespace Automation.ProxyServer.Tests
             using (Client lonelyService = new Client())
             {
                 string serviceId = service.Id, consumerId = consumer.Id;
-                service.Tell("Configuration: Service;HTML;" + mapping);
+                service.Tell("REQCLIENTID:Service;HTML;" + mapping);
                 Assert.Equal("QUERY_SERVICE:0", consumer.Ask("QUERY_SERVICE:"));
 
-                consumer.Tell("Configuration: Consumer;HTML;" + mapping);
+                consumer.Tell("REQCLIENTID:Consumer;HTML;" + mapping);
                 Assert.True(this.IsBound(consumer, service));
                 Assert.Equal("QUERY_SERVICE:1", consumer.Ask("QUERY_SERVICE:"));
 
@@ -56,7 +57,7 @@ namespace Automation.ProxyServer.Tests
                 Assert.Equal("to the consumer", consumer.Receive());
 
                 Assert.Equal(Resources.ERROR_NO_SERVICE_FOUND, unbound.Ask("anyone?"));
-                lonelyService.Tell("Configuration: Service;Flash;" + Guid.NewGuid().ToString("N"));
+                lonelyService.Tell("REQCLIENTID:Service;Flash;" + Guid.NewGuid().ToString("N"));
                 Assert.Equal(Resources.ERROR_NO_CONSUMER_FOUND, lonelyService.Ask("anyone?"));
 
                 service.Dispose();
@@ -69,6 +70,25 @@ namespace Automation.ProxyServer.Tests
         }
 
         [Fact]
+        public void LockedConnectionListWaitsForItsHolder()
+        {
+            bool entered = false;
+            Thread other = new Thread(() => { this.proxy.Server.LockUnLockConnection(true); entered = true; this.proxy.Server.LockUnLockConnection(false); });
+            this.proxy.Server.LockUnLockConnection(true);
+            try
+            {
+                other.Start();
+                Thread.Sleep(300);
+                Assert.False(entered);
+            }
+            finally
+            {
+                this.proxy.Server.LockUnLockConnection(false);
+            }
+            Assert.True(other.Join(5000) && entered);
+        }
+
+        [Fact]
         public void MapperFileOfTheConsumersTechnologyGoesToTheService()
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
@@ -78,8 +98,8 @@ namespace Automation.ProxyServer.Tests
             using (Client service = new Client())
             using (Client consumer = new Client())
             {
-                service.Tell("Configuration: Service;SilverLight;" + mapping);
-                consumer.Tell("Configuration: Consumer;SilverLight;" + mapping);
+                service.Tell("REQCLIENTID:Service;SilverLight;" + mapping);
+                consumer.Tell("REQCLIENTID:Consumer;SilverLight;" + mapping);
                 Assert.True(this.IsBound(consumer, service));
 
                 consumer.Send("REQUEST_MAPPERFILE:" + folder);
@@ -96,13 +116,13 @@ namespace Automation.ProxyServer.Tests
             using (Client html = new Client())
             using (Client asker = new Client())
             {
-                flash.Tell("Configuration: Service;Flash;" + mapping);
-                html.Tell("Configuration: Service;HTML;" + mapping + "html");
+                flash.Tell("REQCLIENTID:Service;Flash;" + mapping);
+                html.Tell("REQCLIENTID:Service;HTML;" + mapping + "html");
                 Assert.Equal("ISFLASH:True", asker.Ask("ISFLASH:" + mapping));
                 Assert.Equal("ISFLASH:False", asker.Ask("ISFLASH:" + mapping + "html"));
                 using (Client second = new Client())
                 {
-                    second.Tell("Configuration: Service;Flash;" + mapping);
+                    second.Tell("REQCLIENTID:Service;Flash;" + mapping);
                     Assert.Equal("ISFLASH:False", asker.Ask("ISFLASH:" + mapping));
                 }
             }
@@ -115,7 +135,7 @@ namespace Automation.ProxyServer.Tests
             using (Client browser = new Client())
             using (Client asker = new Client())
             {
-                browser.Tell("Configuration: Service;HTML;" + mapping);
+                browser.Tell("REQCLIENTID:Service;HTML;" + mapping);
                 Assert.Equal("FIREFOXSOCKETKILLSTATUS" + mapping.Substring(17), asker.Ask("FIREFOX_SERVICE:"));
                 Assert.Equal("CLOSEMOZILLASOCKET:True", asker.Ask("CLOSEMOZILLASOCKET:" + mapping.Substring(16)));
                 Assert.True(browser.Ended());

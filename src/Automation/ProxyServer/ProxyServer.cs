@@ -147,6 +147,11 @@ namespace Automation.ProxyServer
         /// Indicates whether the connection list is currently locked.
         /// </summary>
         private static bool isConnectionListLocked;
+
+        /// <summary>
+        /// Held by the thread that has locked the connection list.
+        /// </summary>
+        private static readonly object connectionListLock = new object();
         #region Constructors
         /// <summary>
         /// Initializes a new instance of the <see cref="ProxyServer"/> class.
@@ -287,13 +292,13 @@ namespace Automation.ProxyServer
                     }
                 }
 
-                //Allow the connections to receive the buffer. And return the callback.
-                ReceiveCallback(socketConnection);
-
                 // creating a unique GUID for the client.
                 string clientId = Guid.NewGuid().ToString();
 
                 socketConnection.ClientID = clientId;
+
+                //Allow the connections to receive the buffer. And return the callback.
+                ReceiveCallback(socketConnection);
             }
             catch (ObjectDisposedException)
             {
@@ -343,6 +348,7 @@ namespace Automation.ProxyServer
                             if (this.OnLostConnection != null)
                                 this.OnLostConnection(Connections[i].ClientID, Connections[i].ServiceID);
                             Connections[i].clientSocket.Shutdown(SocketShutdown.Both);
+                            Connections[i].clientSocket.Close();
                             Connections[i] = null;
                         }
                         catch { }
@@ -439,7 +445,7 @@ namespace Automation.ProxyServer
         /// <param name="packetData">Packet Data</param>
         private void SendBackMessage(SocketConnection packetData, string message, int byteCount)
         {
-            if(message.StartsWith(CONFIGURATION))
+            if(message.StartsWith(REQUEST_CLIENT_ID))
             {
                 //Register Client
                 RegisterClient(packetData, message);
@@ -532,7 +538,9 @@ namespace Automation.ProxyServer
                 Thread.Sleep(100);
             }
             catch
-            { }
+            {
+                SendData(packetData, ("CLOSEMOZILLASOCKET:" + false.ToString()));
+            }
             finally
             {
                 LockUnLockConnection(false);
@@ -547,7 +555,7 @@ namespace Automation.ProxyServer
             try
             {
                 LockUnLockConnection(true);
-                string clientIDRequest = message.Substring(14);
+                string clientIDRequest = message.Substring(REQUEST_CLIENT_ID.Length);
                 string[] arClientInfo = clientIDRequest.Split(';');
 
                 packetData.ClientType = (SocketConnection.ConnectionTypes)Enum.Parse(typeof(SocketConnection.ConnectionTypes), arClientInfo[0]);
@@ -792,7 +800,11 @@ namespace Automation.ProxyServer
 
         public void LockUnLockConnection(bool locked)
         {
+            if (locked)
+                Monitor.Enter(connectionListLock);
             isConnectionListLocked = locked; 
+            if (!locked)
+                Monitor.Exit(connectionListLock);
         }
 
         public bool IsConnectionListLocked()

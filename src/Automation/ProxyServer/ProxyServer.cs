@@ -176,10 +176,8 @@ namespace Automation.ProxyServer
             //Create the ServerSocket instance.
             this.serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-            int port = 4530;
-            
             //Creating Port Binding
-            IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Any, port);
+            IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Any, this.serverDetails.Port);
 
             try
             {
@@ -534,12 +532,12 @@ namespace Automation.ProxyServer
                 {
                     service.clientSocket.Shutdown(SocketShutdown.Both);
                 }
-                SendData(packetData, ("CLOSEMOZILLASOCKET:" + true.ToString()));
+                SendData(packetData, EXIT_MOZILLA_SERVICE + true.ToString());
                 Thread.Sleep(100);
             }
             catch
             {
-                SendData(packetData, ("CLOSEMOZILLASOCKET:" + false.ToString()));
+                SendData(packetData, EXIT_MOZILLA_SERVICE + false.ToString());
             }
             finally
             {
@@ -606,17 +604,17 @@ namespace Automation.ProxyServer
             {
                 LockUnLockConnection(true);
                 Thread.Sleep(100);
-                if (this.Connections.Where(connI => (connI.MappingValue == message.Substring(8)) && 
+                if (this.Connections.Where(connI => (connI.MappingValue == message.Substring(CHECK_FLASH.Length)) && 
                         (connI.Technology == SocketConnection.Technologies.Flash) &&
                         (connI.ClientType == SocketConnection.ConnectionTypes.Service)).Count() == 1)
                 {
-                    ws = this.Connections.Find(conn => (conn.MappingValue == message.Substring(8)));
+                    ws = this.Connections.Find(conn => (conn.MappingValue == message.Substring(CHECK_FLASH.Length)));
                     if (ws != null && !ws.clientSocket.Poll(1, SelectMode.SelectRead))
                     {
                         bIsFlashRequest = true;
                     }
                 }
-                SendData(packetData, "ISFLASH:" + bIsFlashRequest.ToString());
+                SendData(packetData, CHECK_FLASH + bIsFlashRequest.ToString());
             }
             finally
             {
@@ -632,7 +630,7 @@ namespace Automation.ProxyServer
             packetData.UserContext.OnConnect();
             packetData.Handler.HandleRequest(packetData);
 
-            SendData(packetData, "ClientID:" + packetData.ClientID);
+            SendData(packetData, CLIENT_ID + packetData.ClientID);
         }
 
         private void ForwardSendBack(SocketConnection packetData, string message)

@@ -30,7 +30,7 @@ internal class SocketListener {
             return;
         }
 
-        PolicyFileResponder responder = new PolicyFileResponder(client, policyBytes);
+        new PolicyFileResponder(client, policyBytes);
 
         // A socket error queues the next accept too; only a closed listener stops listening.
         listener.BeginAccept(new AsyncCallback(OnAccept), null);

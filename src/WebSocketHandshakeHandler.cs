@@ -35,12 +35,11 @@ internal class WebSocketHandshakeHandler : HandshakeHandler {
         return true;
     }
     private static ServerHandshake CreateServerHandshake(ClientHandshake handshake, ServerDetails server) {
-        ServerHandshake response = new ServerHandshake() {
+        return new ServerHandshake() {
             Accept = ComputeAcceptKey(handshake.Key),
             Server = server,
             RequestProtocols = handshake.SubProtocols
         };
-        return response;
     }
     private static void SendServerHandshake(ServerHandshake response, SocketConnection connection) {
         string text = response.ToString();

@@ -291,9 +291,7 @@ namespace Automation.ProxyServer
                 }
 
                 // creating a unique GUID for the client.
-                string clientId = Guid.NewGuid().ToString();
-
-                socketConnection.ClientID = clientId;
+                socketConnection.ClientID = Guid.NewGuid().ToString();
 
                 //Allow the connections to receive the buffer. And return the callback.
                 ReceiveCallback(socketConnection);
@@ -405,7 +403,7 @@ namespace Automation.ProxyServer
                     packetData.receivedTextSB.Append(receivedMessage);
 
                     packetData.clientSocket.BeginReceive(packetData.dataBuffer, 0, packetData.dataBuffer.Length, SocketFlags.None,
-                        new AsyncCallback(pfnDataReceived.Invoke), packetData);
+                        this.pfnDataReceived, packetData);
 
                     if (packetData.clientSocket.Available == 0)
                     {

@@ -326,15 +326,15 @@ namespace Automation.ProxyServer
         /// </summary>
         private void CheckClientConnections()
         {
-            List<SocketConnection> connectionalist;
+            List<SocketConnection> openConnections;
             lock (this)
             {
-                connectionalist = new List<SocketConnection>();
+                openConnections = new List<SocketConnection>();
                 for (int i = 0; i < Connections.Count; i++)
                 {
                     if (!Connections[i].clientSocket.Poll(1, SelectMode.SelectRead))
                     {
-                        connectionalist.Add(Connections[i]);
+                        openConnections.Add(Connections[i]);
                     }
                     else
                     {
@@ -350,7 +350,7 @@ namespace Automation.ProxyServer
                         catch { }
                     }
                 }
-                Connections = connectionalist;
+                Connections = openConnections;
                 GC.Collect();
             }
         }
@@ -568,7 +568,7 @@ namespace Automation.ProxyServer
         //Availability of the bound service is being sent to the Client.
         private void QueryService(SocketConnection packetData)
         {
-            int ws = 0;
+            int serviceAvailable = 0;
             if (!string.IsNullOrEmpty(packetData.ServiceID))
             {
                 if (packetData.ServiceID.Length > 0)
@@ -579,22 +579,22 @@ namespace Automation.ProxyServer
                        && p.ClientID.Equals(packetData.ServiceID));
                     if ((service == null) || service.clientSocket.Poll(1, SelectMode.SelectRead))
                     {
-                        ws = 0;
+                        serviceAvailable = 0;
                         packetData.ServiceID = string.Empty;
                     }
                     else
                     {
-                        ws = 1;
+                        serviceAvailable = 1;
                     }
                 }
             }
-            SendData(packetData, QUERY_SERVICE + ws.ToString());
+            SendData(packetData, QUERY_SERVICE + serviceAvailable.ToString());
         }
 
         private void CheckIfFlashRequest(SocketConnection packetData, string message)
         {
             bool bIsFlashRequest = false;
-            SocketConnection ws;
+            SocketConnection flashService;
             while (IsConnectionListLocked())
                 Thread.Sleep(100);
 
@@ -606,8 +606,8 @@ namespace Automation.ProxyServer
                         (connI.Technology == SocketConnection.Technologies.Flash) &&
                         (connI.ClientType == SocketConnection.ConnectionTypes.Service)).Count() == 1)
                 {
-                    ws = this.Connections.Find(conn => (conn.MappingValue == message.Substring(CHECK_FLASH.Length)));
-                    if (ws != null && !ws.clientSocket.Poll(1, SelectMode.SelectRead))
+                    flashService = this.Connections.Find(conn => (conn.MappingValue == message.Substring(CHECK_FLASH.Length)));
+                    if (flashService != null && !flashService.clientSocket.Poll(1, SelectMode.SelectRead))
                     {
                         bIsFlashRequest = true;
                     }
